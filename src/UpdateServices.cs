@@ -162,9 +162,10 @@ namespace VoxelFPS.Launcher
                 r.Outcome = UpdateOutcome.Offline;
                 return null;
             }
+            byte[] bytes = data.ToArray();
             using (SHA256 sha = SHA256.Create())
             {
-                if (sha256 == null || BitConverter.ToString(sha.ComputeHash(data.ToArray())).Replace("-", "").Equals(sha256, StringComparison.OrdinalIgnoreCase)) return data.ToArray();
+                if (sha256 == null || BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "").Equals(sha256, StringComparison.OrdinalIgnoreCase)) return bytes;
             }
             log("контрольная сумма не совпала");
             r.Outcome = UpdateOutcome.Failed;
