@@ -1,8 +1,3 @@
-using System;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Windows.Forms;
-
 namespace VoxelFPS.Launcher
 {
     public static class LauncherInfo
