@@ -115,15 +115,14 @@ namespace VoxelFPS.Launcher
                         bar.Style = ProgressBarStyle.Continuous; bar.Value = bar.Maximum;
                         status.Text = r.Outcome == UpdateOutcome.Offline ? f.Explain() : "Запускаю игру…";
                         detail.Text = "";
-                        // The offline notice stays readable for 1.5 s before launch; otherwise 0.3
-                        // s.
+                        // The offline notice stays readable for 1.5 s before launch; otherwise 0.3 s.
                         System.Windows.Forms.Timer t = new System.Windows.Forms.Timer { Interval = r.Outcome == UpdateOutcome.Offline ? 1500 : 300 };
                         t.Tick += delegate
                         {
                             // Stopped first so the launch runs once per timer.
                             t.Stop();
                             if (f.Launch()) { ExitCode = 0; Close(); }
-                            else ShowError("Игра не запустилась — подробности в" + " launcher.log (" + o.Root + ").", true);
+                            else ShowError("Игра не запустилась — подробности в launcher.log (" + o.Root + ").", true);
                         };
                         t.Start();
                         break;
@@ -166,9 +165,9 @@ namespace VoxelFPS.Launcher
                 // style.
                 if (total <= 0) return;
                 bar.Style = ProgressBarStyle.Continuous;
-                // Multiply before dividing to keep precision: 5 MB of 20 MB gives 5 * 1000 / 20 =
-                // 250, clamped to 0..1000.
-                bar.Value = (int)Math.Max(0, Math.Min((long)bar.Maximum, done * bar.Maximum / total));
+                // Multiply before dividing to keep precision: 5 MB of 20 MB gives
+                // 5 * 1000 / 20 = 250, clamped to 0..1000.
+                bar.Value = (int)Math.Max(0, Math.Min(bar.Maximum, done * bar.Maximum / total));
                 detail.Text = speed.Line(done, total);
             });
         }
