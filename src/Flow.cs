@@ -10,16 +10,16 @@ namespace VoxelFPS.Launcher
     internal sealed class Flow
     {
         public enum Next { Play, Busy, Restarted, Exit, Error }
-        private readonly Options o;
+        private readonly Options options;
         private readonly IFlowView view;
         private readonly UpdateService service;
         public UpdateResult Result;
-        public Flow(Options o, IFlowView view)
+        public Flow(Options options, IFlowView view)
         {
-            this.o = o;
+            this.options = options;
             this.view = view;
-            Directory.CreateDirectory(o.Root);
-            service = new UpdateService(o, Log);
+            Directory.CreateDirectory(options.Root);
+            service = new UpdateService(options, Log);
         }
         public Next Step()
         {
@@ -45,13 +45,13 @@ namespace VoxelFPS.Launcher
             view.Info("Обновляю лаунчер…");
             byte[] data = service.Download(LauncherInfo.DownloadName, Result.Manifest.LauncherSha256, view, Result);
             if (data == null) return false;
-            string exe = Path.Combine(o.Root, LauncherInfo.LauncherFileName);
+            string exe = Path.Combine(options.Root, LauncherInfo.LauncherFileName);
             File.WriteAllBytes(exe + ".new", data);
             // Windows will not overwrite a running exe, but lets it be renamed.
             File.Delete(exe + ".old");
             if (File.Exists(exe)) File.Move(exe, exe + ".old");
             File.Move(exe + ".new", exe);
-            Process.Start(new ProcessStartInfo(exe, "--root \"" + o.Root + "\" --url \"" + o.BaseUrl + "\"") { UseShellExecute = false });
+            Process.Start(new ProcessStartInfo(exe, "--root \"" + options.Root + "\" --url \"" + options.BaseUrl + "\"") { UseShellExecute = false });
             Log("лаунчер обновлён до v" + Result.Manifest.Launcher);
             return true;
         }
@@ -70,7 +70,7 @@ namespace VoxelFPS.Launcher
         }
         public void Log(string text)
         {
-            File.AppendAllText(Path.Combine(o.Root, "launcher.log"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss ") + text + Environment.NewLine);
+            File.AppendAllText(Path.Combine(options.Root, "launcher.log"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss ") + text + Environment.NewLine);
         }
         /// <summary>
         /// Starts the installed game in its folder; false, logged, when it cannot.
@@ -79,7 +79,7 @@ namespace VoxelFPS.Launcher
         {
             try
             {
-                string exe = Path.Combine(o.Root, service.Installed().Packages[UpdateService.Platform].Exe);
+                string exe = Path.Combine(options.Root, service.Installed().Packages[UpdateService.Platform].Exe);
                 Log("запуск " + exe);
                 Process.Start(new ProcessStartInfo(exe) { WorkingDirectory = Path.GetDirectoryName(exe), UseShellExecute = false });
                 return true;

@@ -12,7 +12,7 @@ namespace VoxelFPS.Launcher
         private static readonly Color Fore = Color.FromArgb(232, 234, 238);
         private static readonly Color Dim = Color.FromArgb(140, 146, 158);
         private static readonly Color Accent = Color.FromArgb(242, 153, 46);
-        private readonly Options o;
+        private readonly Options options;
         private readonly Label status;
         private readonly Label detail;
         private readonly Label footer;
@@ -31,9 +31,9 @@ namespace VoxelFPS.Launcher
         /// </summary>
         private volatile bool cancelled;
         private Flow flow;
-        public LauncherForm(Options o)
+        public LauncherForm(Options options)
         {
-            this.o = o;
+            this.options = options;
             Text = "VoxelFPS";
             AutoScaleMode = AutoScaleMode.Dpi; AutoScaleDimensions = new SizeF(96, 96);
             ClientSize = new Size(520, 190);
@@ -79,7 +79,7 @@ namespace VoxelFPS.Launcher
             Flow.Next next;
             try
             {
-                flow = new Flow(o, this);
+                flow = new Flow(options, this);
                 while (true)
                 {
                     next = flow.Step();
@@ -122,7 +122,7 @@ namespace VoxelFPS.Launcher
                             // Stopped first so the launch runs once per timer.
                             t.Stop();
                             if (f.Launch()) { ExitCode = 0; Close(); }
-                            else ShowError("Игра не запустилась — подробности в launcher.log (" + o.Root + ").", true);
+                            else ShowError("Игра не запустилась — подробности в launcher.log (" + options.Root + ").", true);
                         };
                         t.Start();
                         break;
@@ -139,7 +139,7 @@ namespace VoxelFPS.Launcher
         {
             status.Text = text; status.ForeColor = Color.FromArgb(255, 140, 120);
             bar.Style = ProgressBarStyle.Continuous; bar.Value = 0;
-            detail.Text = "Подробности — launcher.log в " + o.Root;
+            detail.Text = "Подробности — launcher.log в " + options.Root;
             play.Visible = canPlay; retry.Visible = true; close.Text = "Закрыть";
         }
         private void Ui(MethodInvoker a)

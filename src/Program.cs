@@ -17,13 +17,13 @@ namespace VoxelFPS.Launcher
         [STAThread]
         private static int Main(string[] args)
         {
-            Options o = new Options();
+            Options options = new Options();
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
-                if (args[i] == "--root") o.Root = Path.GetFullPath(args[i + 1]);
-                if (args[i] == "--url") o.BaseUrl = args[i + 1].TrimEnd('/') + "/";
+                if (args[i] == "--root") options.Root = Path.GetFullPath(args[i + 1]);
+                if (args[i] == "--url") options.BaseUrl = args[i + 1].TrimEnd('/') + "/";
             }
-            LauncherForm form = new LauncherForm(o);
+            LauncherForm form = new LauncherForm(options);
             Application.Run(form);
             return form.ExitCode;
         }

@@ -65,14 +65,14 @@ namespace VoxelFPS.Launcher
     {
         public static readonly string Platform = Environment.OSVersion.Platform == PlatformID.Win32NT ? LauncherInfo.Windows : LauncherInfo.Mac;
         private static readonly HttpClient http = new HttpClient();
-        private readonly Options o;
+        private readonly Options options;
         private readonly Action<string> log;
-        public UpdateService(Options o, Action<string> log)
+        public UpdateService(Options options, Action<string> log)
         {
-            this.o = o;
+            this.options = options;
             this.log = log;
         }
-        private string InstalledPath { get { return Path.Combine(o.Root, "installed.json"); } }
+        private string InstalledPath { get { return Path.Combine(options.Root, "installed.json"); } }
         /// <summary>
         /// The installed game's manifest, or null.
         /// </summary>
@@ -103,7 +103,7 @@ namespace VoxelFPS.Launcher
                 {
                     foreach (ZipArchiveEntry e in archive.Entries)
                     {
-                        string path = Path.Combine(o.Root, e.FullName);
+                        string path = Path.Combine(options.Root, e.FullName);
                         Directory.CreateDirectory(Path.GetDirectoryName(path));
                         // Folders come as entries with no name.
                         if (e.Name != "") e.ExtractToFile(path, true);
@@ -126,7 +126,7 @@ namespace VoxelFPS.Launcher
         /// </summary>
         public byte[] Download(string name, string sha256, IUpdateView view, UpdateResult r)
         {
-            Uri url = new Uri(new Uri(o.BaseUrl), name);
+            Uri url = new Uri(new Uri(options.BaseUrl), name);
             log("загрузка " + url);
             MemoryStream data = new MemoryStream();
             try

@@ -18,7 +18,7 @@ public sealed class LauncherTests : IDisposable
     // Served on 127.0.0.1 by path; other paths get 404, and the first `busy` requests 503.
     private readonly Dictionary<string, byte[]> files = new Dictionary<string, byte[]>();
     private int busy;
-    private readonly Options o = new Options { Root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")), BaseUrl = "http://127.0.0.1:" + new Random().Next(20000, 40000) + "/" };
+    private readonly Options options = new Options { Root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")), BaseUrl = "http://127.0.0.1:" + new Random().Next(20000, 40000) + "/" };
     private readonly View view = new View();
 
     private sealed class View : IFlowView
@@ -31,7 +31,7 @@ public sealed class LauncherTests : IDisposable
 
     public LauncherTests()
     {
-        server.Prefixes.Add(o.BaseUrl);
+        server.Prefixes.Add(options.BaseUrl);
         server.Start();
         new Thread(delegate ()
         {
@@ -79,14 +79,14 @@ public sealed class LauncherTests : IDisposable
         Publish("0.9.1");
         for (int run = 0; run < 2; run++)
         {
-            using (Process p = Process.Start(new ProcessStartInfo(Path.Combine(Bin, LauncherInfo.LauncherFileName), "--root " + o.Root + " --url " + o.BaseUrl) { UseShellExecute = false, RedirectStandardOutput = true }))
+            using (Process p = Process.Start(new ProcessStartInfo(Path.Combine(Bin, LauncherInfo.LauncherFileName), "--root " + options.Root + " --url " + options.BaseUrl) { UseShellExecute = false, RedirectStandardOutput = true }))
             {
-                Assert.Contains("запущена в " + o.Root, p.StandardOutput.ReadToEnd());
+                Assert.Contains("запущена в " + options.Root, p.StandardOutput.ReadToEnd());
                 p.WaitForExit();
                 Assert.Equal(0, p.ExitCode);
             }
         }
-        string log = File.ReadAllText(Path.Combine(o.Root, "launcher.log"));
+        string log = File.ReadAllText(Path.Combine(options.Root, "launcher.log"));
         Assert.Contains("итог: Updated", log);
         Assert.Contains("итог: UpToDate", log);
     }
@@ -95,24 +95,24 @@ public sealed class LauncherTests : IDisposable
     public void NewerLauncherReplacesThisOneAndRestarts()
     {
         Publish("0.9.1", launcher: LauncherInfo.Version + 1);
-        Assert.Equal(Flow.Next.Restarted, new Flow(o, view).Step());
-        Assert.Equal(Game, File.ReadAllBytes(Path.Combine(o.Root, LauncherInfo.LauncherFileName)));
+        Assert.Equal(Flow.Next.Restarted, new Flow(options, view).Step());
+        Assert.Equal(Game, File.ReadAllBytes(Path.Combine(options.Root, LauncherInfo.LauncherFileName)));
     }
 
     [Fact]
     public void WithNoGameInstalledServerAnswersDecideTheNextStep()
     {
         busy = 1;
-        Flow f = new Flow(o, view);
+        Flow f = new Flow(options, view);
         Assert.Equal(Flow.Next.Busy, f.Step());
         Assert.Equal(Flow.Next.Error, f.Step());
         Assert.Equal(UpdateOutcome.Refused, f.Result.Outcome);
         Assert.False(f.Result.CanPlay);
         Publish("0.9.1");
-        Assert.Equal(Flow.Next.Play, new Flow(o, view).Step());
+        Assert.Equal(Flow.Next.Play, new Flow(options, view).Step());
         server.Stop();
-        Directory.Delete(o.Root, true);
-        f = new Flow(o, view);
+        Directory.Delete(options.Root, true);
+        f = new Flow(options, view);
         Assert.Equal(Flow.Next.Error, f.Step());
         Assert.Equal(UpdateOutcome.Offline, f.Result.Outcome);
         Assert.False(f.Launch());
@@ -122,7 +122,7 @@ public sealed class LauncherTests : IDisposable
     public void InstalledGameStaysPlayableWhenAnUpdateFails()
     {
         Publish("0.9.1");
-        Flow f = new Flow(o, view);
+        Flow f = new Flow(options, view);
         Assert.Equal(Flow.Next.Play, f.Step());
         Publish("0.9.2", sha: "00");
         Assert.Equal(Flow.Next.Error, f.Step());
@@ -141,6 +141,6 @@ public sealed class LauncherTests : IDisposable
     {
         Publish("0.9.1");
         view.Cancelled = true;
-        Assert.Equal(Flow.Next.Exit, new Flow(o, view).Step());
+        Assert.Equal(Flow.Next.Exit, new Flow(options, view).Step());
     }
 }
